@@ -361,9 +361,8 @@ namespace DotNetScript
                 {
                     try
                     {
-                        // A null target is passed, so only static methods can run. Calling an
-                        // instance method this way throws, and that throw is caught below.
-                        resultCode = mi.Invoke(null, parameters);
+                        // The method runs on the instance created above; a static method ignores it.
+                        resultCode = mi.Invoke(instance, parameters);
                     }
                     catch (Exception x)
                     {
