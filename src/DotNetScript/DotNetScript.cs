@@ -697,9 +697,9 @@ namespace DotNetScript
 
                 var cr = codeDomProvider.CompileAssemblyFromSource(cp, codeString);
 
-                // Warnings count here too, so any diagnostic fails the compile. Only the first one
+                // Only errors fail the compile, as in GetDotNetAssembly. Only the first diagnostic
                 // is kept.
-                if (cr.Errors.Count > 0)
+                if (cr.Errors.HasErrors)
                 {
                     retAssembly.Errors = new[] { new ErrorDetails(cr.Errors[0]) };
                 }
