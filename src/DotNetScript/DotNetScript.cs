@@ -338,7 +338,7 @@ namespace DotNetScript
             identifier = regex.Replace(name, "_");
 
             // Check If There's None
-            if (!char.IsLetter(identifier, 0) && !codeDomProvider.IsValidIdentifier(identifier))
+            if (identifier.Length == 0 || (!char.IsLetter(identifier, 0) && !codeDomProvider.IsValidIdentifier(identifier)))
             {
                 identifier = "_" + identifier;
             }
@@ -651,12 +651,11 @@ namespace DotNetScript
         private static DotNetAssembly GetCSharpAssemblyFromFullCode(string codeString)
         {
             string[] requiredDLLs;
-            // A first line starting with "//" lists the referenced DLLs separated by ';'. The -3
-            // cuts off "//" and one character before '\n', which assumes a "\r\n" ending. Code
-            // shorter than two characters makes Substring throw.
+            // A first line starting with "//" lists the referenced DLLs separated by ';'. The line
+            // may end in "\r\n" or "\n". Code shorter than two characters makes Substring throw.
             if (codeString.Substring(0, 2) == "//")
             {
-                var requiredAssemblies = codeString.Substring(2, codeString.IndexOf("\n") - 3);
+                var requiredAssemblies = codeString.Substring(2, codeString.IndexOf("\n") - 2).TrimEnd('\r');
                 requiredDLLs = new string[VFPStrings.GetWordCount(requiredAssemblies, ';')];
 
                 for (var i = 0; i < requiredDLLs.Length; i++)
