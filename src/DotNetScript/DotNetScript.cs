@@ -152,10 +152,10 @@ namespace DotNetScript
             // Get lines added from methods in FoxPro
             for (var row = 0; row < methods.GetLength(0); row++)
             {
-                var aboutLine = (int)VFPStrings.GetWordCount((string)methods[row, 1], '\n');
+                var scriptLines = (int)VFPStrings.GetWordCount((string)methods[row, 1], '\n');
                 // The block for this row covers preLength through lastLine; a script with no
                 // newline counts as one line, so it occupies exactly one generated line.
-                lastLine = preLength + aboutLine - 1;
+                lastLine = preLength + scriptLines - 1;
 
                 // Got the line where the error is.  Could there be errors outside the methods?
                 if (error.Line >= preLength && error.Line <= lastLine)
@@ -237,10 +237,10 @@ namespace DotNetScript
                 throw new Exception(errorString);
             }
 
-            var compiledAssembly = loadedAssembly.CompiledAssembly.CreateInstance("InMemoryAssembly.InMemoryClass");
-            if (compiledAssembly != null)
+            var instance = loadedAssembly.CompiledAssembly.CreateInstance("InMemoryAssembly.InMemoryClass");
+            if (instance != null)
             {
-                var mi = compiledAssembly.GetType().GetMethod(methodName);
+                var mi = instance.GetType().GetMethod(methodName);
                 if (mi != null)
                 {
                     // A count of zero skips the signature check entirely, so any parameter list is
@@ -534,9 +534,9 @@ namespace DotNetScript
             sb.Append(codeString + "\n");
             sb.Append(VBPostCode);
 
-            var csc = new VBCodeProvider();
+            var vbc = new VBCodeProvider();
 
-            return GetDotNetAssembly(sb, csc);
+            return GetDotNetAssembly(sb, vbc);
         }
 
         /// <summary>
